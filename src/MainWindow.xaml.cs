@@ -1314,6 +1314,63 @@ public partial class MainWindow : Window
     RedrawOverlay();
   }
 
+  /// <summary>
+  /// Writes the current project state into the window's text, inspector and table. The dataset
+  /// list is rebuilt under _syncing, so its selection change does not call RefreshAll again.
+  /// </summary>
+  private void RefreshUi()
+  {
+    var active = ActiveDataset();
+    var point = _selectedPoint is { } selected ? GetPoint(selected) : null;
+    ImageMetaText.Text = $"{_imageName} · {_pixelWidth} × {_pixelHeight} px";
+    ActiveDatasetText.Text = active?.Name ?? "";
+    ProjectStateText.Text = $"{_datasets.Count} 个数据集 · {_datasets.Sum(d => d.Points.Count)} 个数据点";
+    CalibrationStateText.Text = GetTransform() is null ? $"校准点 {CalibrationCount()}/4" : "校准完成";
+    ColorSwatch.Background = BrushFromHex(TargetHex());
+    ColorText.Text = TargetHex();
+    ToleranceText.Text = _tolerance.ToString(CultureInfo.InvariantCulture);
+    SampleStepText.Text = $"{_sampleStep} px";
+    SmoothText.Text = _smoothWindow.ToString(CultureInfo.InvariantCulture);
+    RoiText.Text = _roi is { } roi ? $"追踪区域 {roi.Width:0} x {roi.Height:0} px" : "追踪区域：整幅图像";
+    SelectionStateText.Text = point is null ? "未选中数据点" : $"选中第 {_selectedPoint.Value.Index + 1} 个点";
+    PointCountText.Text = $"{active?.Points.Count ?? 0} 个数据点";
+    string xLabel = AxisLabel(_axisMeta.XName, _axisMeta.XUnit), yLabel = AxisLabel(_axisMeta.YName, _axisMeta.YUnit);
+    PointXLabel.Text = xLabel; DataXColumn.Header = xLabel;
+    PointYLabel.Text = yLabel; DataYColumn.Header = yLabel;
+    EditPointXBox.Text = point is null ? "" : FormatMaybe(point.X, Precision());
+    EditPointYBox.Text = point is null ? "" : FormatMaybe(point.Y, Precision());
+    PointEditHintText.Text = "选中数据点后输入校准坐标并应用。";
+    PointEditHintText.Foreground = (Brush)FindResource("MutedBrush");
+    UpdateCalibrationButtons();
+    UpdateTransformHealth();
+    UpdateMeasureText();
+    _syncing = true;
+    try { RefreshDatasetList(); }
+    finally { _syncing = false; }
+    RefreshTable();
+  }
+
+  private static string AxisLabel(string name, string unit) => string.IsNullOrWhiteSpace(unit) ? name : $"{name} ({unit})";
+
+  /// <summary>
+  /// While a trace runs, the controls that edit or replace the project are disabled and the wait
+  /// cursor shows. Esc still reaches Window_PreviewKeyDown to cancel.
+  /// </summary>
+  private void SetTraceBusy(bool busy)
+  {
+    foreach (UIElement element in new UIElement[]
+    {
+      AutoTraceButton, LoadImageButton, DemoButton, OpenProjectButton, SaveProjectButton,
+      ModePanButton, ModeCalibrateButton, ModeManualButton, ModeSampleButton, ModeRoiButton, ModeMeasureButton,
+      AddDatasetButton, RenameDatasetButton, ToggleDatasetButton, ClearDatasetButton, DeleteDatasetButton,
+      CalX1Button, CalX2Button, CalY1Button, CalY2Button, ClearRoiButton, FitButton, ResampleButton, ApplyPointButton,
+      CopyCsvButton, SortPointsButton, DeletePointButton, SurfaceViewport
+    })
+      element.IsEnabled = !busy;
+    Mouse.OverrideCursor = busy ? Cursors.Wait : null;
+    UpdateHistoryButtons();
+  }
+
   private void UpdateCalibrationButtons()
   {
     var buttons = new Dictionary<string, Button>
@@ -1924,7 +1981,7 @@ public partial class MainWindow : Window
 
   private void TracingOption_Changed(object sender, RoutedPropertyChangedEventArgs<double> e)
   {
-    if (!_uiReady || ToleranceText is null || SampleStepText is null || SmoothText is null || ToleranceSlider is null || SampleStepSlider is null || SmoothSlider is null) return;
+    if (!_uiReady || _syncing || ToleranceText is null || SampleStepText is null || SmoothText is null || ToleranceSlider is null || SampleStepSlider is null || SmoothSlider is null) return;
     Checkpoint("调整追踪参数");
     _tolerance = (int)Math.Round(ToleranceSlider.Value);
     _sampleStep = (int)Math.Round(SampleStepSlider.Value);
@@ -2211,7 +2268,9 @@ public partial class MainWindow : Window
       _measurePoints.Clear();
       LoadBitmapFromBytes(bytes, dto.ImageName, true);
       UpdateCalibrationInputs();
+      _syncing = true;
       ToleranceSlider.Value = _tolerance; SampleStepSlider.Value = _sampleStep; SmoothSlider.Value = _smoothWindow;
+      _syncing = false;
       RecomputeAllData();
       Log("导入项目 " + Path.GetFileName(path));
       RefreshAll();
