@@ -1986,7 +1986,7 @@ public partial class MainWindow : Window
     _tolerance = (int)Math.Round(ToleranceSlider.Value);
     _sampleStep = (int)Math.Round(SampleStepSlider.Value);
     _smoothWindow = MakeOdd((int)Math.Round(SmoothSlider.Value));
-    if (!_syncing) RefreshAll();
+    RefreshAll();
   }
 
   private static int MakeOdd(int value)
