@@ -254,6 +254,7 @@ public partial class MainWindow : Window
   private void ResetForImage()
   {
     _datasets.Clear(); AddDataset("数据集 1", DatasetColors[0]);
+    _axisMeta = new(); _provenance = null; _figureLibrary = null;
     _selectedPoint = null; _measurePoints.Clear(); _roi = null;
     _calibration.X1 = new(null, 0); _calibration.X2 = new(null, 1);
     _calibration.Y1 = new(null, 0); _calibration.Y2 = new(null, 1);
@@ -2163,8 +2164,12 @@ public partial class MainWindow : Window
     {
       // The BOM prefix lets spreadsheet programs detect UTF‑8, so the Chinese text shows
       // correctly.
-      File.WriteAllText(dialog.FileName, "\uFEFF" + csv, Encoding.UTF8);
-      Log("CSV 已导出");
+      try
+      {
+        File.WriteAllText(dialog.FileName, "\uFEFF" + csv, new UTF8Encoding(false));
+        Log("CSV 已导出");
+      }
+      catch (Exception ex) { MessageBox.Show(this, "CSV 导出失败：" + ex.Message, "导出 CSV", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
   }
 
@@ -2237,8 +2242,12 @@ public partial class MainWindow : Window
       MessageBox.Show(this, "项目超过 100 MB，请在图件库分批保存。当前工作已保留。", "保存项目", MessageBoxButton.OK, MessageBoxImage.Information);
       return;
     }
-    File.WriteAllText(dialog.FileName, json, Encoding.UTF8);
-    Log("项目已保存");
+    try
+    {
+      File.WriteAllText(dialog.FileName, json, Encoding.UTF8);
+      Log("项目已保存");
+    }
+    catch (Exception ex) { MessageBox.Show(this, "项目保存失败：" + ex.Message, "保存项目", MessageBoxButton.OK, MessageBoxImage.Error); }
   }
 
   private void OpenProjectButton_Click(object sender, RoutedEventArgs e)
