@@ -870,10 +870,10 @@ public partial class MainWindow : Window
       {
         var raw = TraceContinuousPath(roi); _traceCancellation.Token.ThrowIfCancellationRequested();
         var cleaned = RemoveTraceOutliers(raw, roi);
-        return (Smooth(cleaned, _smoothWindow, _sampleStep), raw.Count - cleaned.Count);
+        return (Points: Smooth(cleaned, _smoothWindow, _sampleStep), Removed: raw.Count - cleaned.Count);
       }, _traceCancellation.Token);
       // An empty result leaves the dataset untouched and adds no history entry.
-      if (result.Item1.Count == 0)
+      if (result.Points.Count == 0)
       {
         StatusText.Text = "没有匹配到曲线，原数据已保留；请重新取色或调大容差。";
         return;
@@ -883,9 +883,9 @@ public partial class MainWindow : Window
       Checkpoint("自动追踪曲线");
       // The trace replaces the whole dataset with new points. It does not merge them with existing
       // ones.
-      dataset.Points = result.Item1.Select(p => { var d = new DataPointModel { Id = Guid.NewGuid().ToString("N"), PixelX = p.X, PixelY = p.Y, Source = "auto" }; AssignData(d); return d; }).ToList();
+      dataset.Points = result.Points.Select(p => { var d = new DataPointModel { Id = Guid.NewGuid().ToString("N"), PixelX = p.X, PixelY = p.Y, Source = "auto" }; AssignData(d); return d; }).ToList();
       _selectedPoint = new SelectedPointRef(dataset.Id, 0);
-      Log($"自动追踪 {dataset.Points.Count} 个点，过滤 {result.Item2} 个跳点");
+      Log($"自动追踪 {dataset.Points.Count} 个点，过滤 {result.Removed} 个跳点");
       StatusText.Text = $"追踪完成 · {dataset.Points.Count} 个点"; RefreshAll();
     }
     catch (OperationCanceledException) { StatusText.Text = "追踪已取消，原数据已保留"; }
