@@ -15,9 +15,10 @@ public readonly record struct RectD(double X, double Y, double Width, double Hei
 public readonly record struct SelectedPointRef(string DatasetId, int Index);
 
 /// <summary>
-/// Candidate run for auto-trace: StartY to EndY spans Length pixels, and Distance scores it.
+/// Candidate run for auto-trace: StartY to EndY spans Length pixels, and ColorDistance is the mean
+/// colour distance of its matching pixels from the target colour.
 /// </summary>
-public readonly record struct TraceCandidate(double Y, int StartY, int EndY, int Length, double Distance);
+public readonly record struct TraceCandidate(double Y, int StartY, int EndY, int Length, double ColorDistance);
 
 /// <summary>
 /// Affine pixel-to-data mapping: Origin plus basis vectors Bx and By, with Det kept alongside them.

@@ -951,7 +951,7 @@ public partial class MainWindow : Window
   {
     if (last is null)
       return candidates.OrderByDescending(c => Math.Min(c.Length, 18))
-        .ThenBy(c => c.Distance)
+        .ThenBy(c => c.ColorDistance)
         .FirstOrDefault();
 
     // The slope from the last two accepted points is clamped to ±2.8 pixels per pixel. Without the
@@ -1031,9 +1031,9 @@ public partial class MainWindow : Window
   private static double TraceCandidateScore(TraceCandidate candidate, double predictedY)
   {
     var distance = Math.Abs(candidate.Y - predictedY);
-    var thickness = candidate.Distance * 0.22;
-    var continuity = Math.Min(candidate.Length, 18) * 0.75;
-    return distance + thickness - continuity;
+    var colorPenalty = candidate.ColorDistance * 0.22;
+    var lengthBonus = Math.Min(candidate.Length, 18) * 0.75;
+    return distance + colorPenalty - lengthBonus;
   }
 
   /// <summary>
