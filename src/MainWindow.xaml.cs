@@ -1419,12 +1419,12 @@ public partial class MainWindow : Window
     // A very small determinant means a weak basis: tiny pixel spans per unit, or nearly parallel
     // axes.
     MatrixStateText.Text = Math.Abs(transform.Value.Det) > 1e-3 ? "稳定" : "偏弱";
-    var origin = _calibration.X1.Pixel!.Value;
-    var xPixel = _calibration.X2.Pixel!.Value;
-    var yBase = _calibration.Y1.Pixel!.Value;
-    var yTop = _calibration.Y2.Pixel!.Value;
-    var ax = new PixelPoint(xPixel.X - origin.X, xPixel.Y - origin.Y);
-    var ay = new PixelPoint(yTop.X - yBase.X, yTop.Y - yBase.Y);
+    var x1 = _calibration.X1.Pixel.Value;
+    var x2 = _calibration.X2.Pixel.Value;
+    var y1 = _calibration.Y1.Pixel.Value;
+    var y2 = _calibration.Y2.Pixel.Value;
+    var ax = new PixelPoint(x2.X - x1.X, x2.Y - x1.Y);
+    var ay = new PixelPoint(y2.X - y1.X, y2.Y - y1.Y);
     double dot = ax.X * ay.X + ax.Y * ay.Y;
     double denominator = Math.Sqrt(ax.X * ax.X + ax.Y * ax.Y) * Math.Sqrt(ay.X * ay.X + ay.Y * ay.Y);
     // Angle between the X and Y axis directions. The demo calibration gives 90.0°.
@@ -1562,8 +1562,8 @@ public partial class MainWindow : Window
   /// </summary>
   private TransformState? GetTransform()
   {
-    if (_calibration.X1.Pixel is not { } origin || _calibration.X2.Pixel is not { } xPixel ||
-        _calibration.Y1.Pixel is not { } yBase || _calibration.Y2.Pixel is not { } yTop)
+    if (_calibration.X1.Pixel is not { } x1 || _calibration.X2.Pixel is not { } x2 ||
+        _calibration.Y1.Pixel is not { } y1 || _calibration.Y2.Pixel is not { } y2)
       return null;
 
     // On a log axis the map is linear in log10 of the value. A value ≤ 0 becomes NaN here, and the
@@ -1576,19 +1576,19 @@ public partial class MainWindow : Window
       return null;
     // The origin is where the X axis line meets the Y axis line. X1 and Y1 need not be the same
     // pixel, so the origin cannot just be taken as X1.
-    var intersection = LineIntersection(origin, xPixel, yBase, yTop);
+    var intersection = LineIntersection(x1, x2, y1, y2);
     if (intersection is null)
       return null;
-    var bx = new PixelPoint((xPixel.X - origin.X) / (sx1 - sx0), (xPixel.Y - origin.Y) / (sx1 - sx0));
-    var by = new PixelPoint((yTop.X - yBase.X) / (sy1 - sy0), (yTop.Y - yBase.Y) / (sy1 - sy0));
+    var bx = new PixelPoint((x2.X - x1.X) / (sx1 - sx0), (x2.Y - x1.Y) / (sx1 - sx0));
+    var by = new PixelPoint((y2.X - y1.X) / (sy1 - sy0), (y2.Y - y1.Y) / (sy1 - sy0));
     double det = bx.X * by.Y - bx.Y * by.X;
     if (Math.Abs(det) < 1e-12)
       return null;
     // The intersection can lie away from X1 or Y1. Sx0 and Sy0 are therefore the scaled values at
     // the intersection, interpolated along each axis. In the demo both parameters are 0, so Sx0 =
     // 0 and Sy0 = 0.
-    double xParam = ProjectParam(intersection.Value, origin, xPixel);
-    double yParam = ProjectParam(intersection.Value, yBase, yTop);
+    double xParam = ProjectParam(intersection.Value, x1, x2);
+    double yParam = ProjectParam(intersection.Value, y1, y2);
     return new TransformState(intersection.Value, bx, by, det, sx0 + xParam * (sx1 - sx0), sy0 + yParam * (sy1 - sy0), _calibration.LogX, _calibration.LogY);
   }
 
