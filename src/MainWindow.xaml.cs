@@ -796,7 +796,7 @@ public partial class MainWindow : Window
     if (files.Length == 0) return;
     // Only the first dropped file is used. A .json file is opened as a project, anything else as
     // an image.
-    if (System.IO.Path.GetExtension(files[0]).Equals(".json", StringComparison.OrdinalIgnoreCase))
+    if (Path.GetExtension(files[0]).Equals(".json", StringComparison.OrdinalIgnoreCase))
       ImportProject(files[0]);
     else
       LoadImage(files[0]);
@@ -1203,7 +1203,7 @@ public partial class MainWindow : Window
       var geometry = new StreamGeometry();
       using (var dc = geometry.Open())
       {
-        DataPointModel? previous = null;
+        DataPointModel previous = null;
         foreach (var point in ds.Points.Where(p => double.IsFinite(p.PixelX) && double.IsFinite(p.PixelY)))
         {
           var p = new Point(point.PixelX, point.PixelY);
@@ -1773,7 +1773,7 @@ public partial class MainWindow : Window
     // Least-squares normal equations for y = ax² + bx + c. At least 3 points are required.
     double sx = points.Sum(p => p.X), sx2 = points.Sum(p => p.X * p.X), sx3 = points.Sum(p => Math.Pow(p.X, 3));
     double sx4 = points.Sum(p => Math.Pow(p.X, 4)), sy = points.Sum(p => p.Y), sxy = points.Sum(p => p.X * p.Y), sx2y = points.Sum(p => p.X * p.X * p.Y);
-    var solved = Solve3x3(new[] { new[] { sx4, sx3, sx2 }, new[] { sx3, sx2, sx }, new[] { sx2, sx, (double)n } }, new[] { sx2y, sxy, sy });
+    var solved = Solve3x3(new[] { new[] { sx4, sx3, sx2 }, new[] { sx3, sx2, sx }, new[] { sx2, sx, n } }, new[] { sx2y, sxy, sy });
     if (solved is null) return null;
     double a = solved[0], b = solved[1], c = solved[2];
     double r2 = R2(points, x => a * x * x + b * x + c);

@@ -78,7 +78,7 @@ internal static class ProjectFile
             // Any mode other than "bars" or "continuous" falls back to "auto"; when the property
             // is absent the default of ProjectDto is kept.
             project.ExtractionMode = exMode == "bars" || exMode == "continuous"
-                ? exModeElement.GetString()! : "auto";
+                ? exMode : "auto";
         }
         if (root.TryGetProperty("axisMeta", out var axisMetaElement))
             project.AxisMeta = JsonSerializer.Deserialize<AxisMeta>(axisMetaElement.GetRawText(), Options);
